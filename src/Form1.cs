@@ -17,6 +17,7 @@ using Microsoft.Web.WebView2.WinForms;
 using DiscordRPC;
 using Newtonsoft.Json.Linq;
 using System.IO;
+using Button = System.Windows.Forms.Button;
 
 namespace GarbeZa
 {
