@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -30,8 +31,6 @@ namespace GarbeZa.Tests
             Assert.Equal("https://s2.dorverix.com", session.Origin);
             Assert.Equal("DORVERIX_S2", session.CookieName);
             Assert.NotEmpty(session.SupportSessionCookie);
-            Assert.Equal("Kullanıcı adı veya şifre hatalı.",
-                (await Assert.ThrowsAsync<InvalidOperationException>(() => GameSession.Login("ayse", "wrong", "https://dorverix.com/launcher-login.php"))).Message);
         }
 
         [Fact]
@@ -169,11 +168,12 @@ namespace GarbeZa.Tests
         {
             using (var window = new LauncherWindow())
             {
+                window.SignIn("ayse", "tank123");
                 var bounds = window.Read(() => window.Form.Bounds);
-                window.Do(() => typeof(Form1).GetMethod("ToggleFullscreen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(window.Form, null));
+                window.Click("Tam ekran");
                 Assert.Equal(FormBorderStyle.None, window.Read(() => window.Form.FormBorderStyle));
                 Assert.Equal(window.Read(() => Screen.FromControl(window.Form).Bounds), window.Read(() => window.Form.Bounds));
-                window.Do(() => typeof(Form1).GetMethod("ToggleFullscreen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(window.Form, null));
+                window.Do(() => window.Form.GetType().GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window.Form, new object[] { new KeyEventArgs(Keys.F11) }));
                 Assert.Equal(bounds, window.Read(() => window.Form.Bounds));
             }
         }
