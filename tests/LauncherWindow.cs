@@ -17,16 +17,14 @@ namespace GarbeZa.Tests
     sealed class LauncherWindow : IDisposable
     {
         static readonly BlockingCollection<Action> Runs = new BlockingCollection<Action>();
-        static readonly Thread UiThread = StartUiThread();
         internal readonly Form1 Form;
         readonly ManualResetEventSlim closed = new ManualResetEventSlim();
 
-        static Thread StartUiThread()
+        static LauncherWindow()
         {
             var thread = new Thread(() => { foreach (var run in Runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            return thread;
         }
 
         internal LauncherWindow()
