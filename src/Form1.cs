@@ -397,7 +397,7 @@ namespace GarbeZa
             if(busy)return;
             // Without a stored secret the user is sent back to sign in.
             if(refreshSecret==null){Logout();status.Text="Yenilemek için tekrar giriş yap.";return;}
-            if(MessageBox.Show("Oyun yeniden bağlanacak. Devam edilsin mi?","KokoTank",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
+            if(MessageBox.Show("Oyun yeniden bağlanacak. Devam edilsin mi?","KokoTank",MessageBoxButtons.YesNo)!=DialogResult.Yes||busy)return;
             busy=true;
             top.Enabled=false;
             // A failed manual refresh logs out and shows the error on the sign-in panel.
@@ -416,7 +416,7 @@ namespace GarbeZa
         async System.Threading.Tasks.Task ClearCookies()
         {
             if(busy)return;
-            if(MessageBox.Show("KokoTank çerezleri silinecek ve giriş ekranına dönülecek. Devam edilsin mi?","KokoTank",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
+            if(MessageBox.Show("KokoTank çerezleri silinecek ve giriş ekranına dönülecek. Devam edilsin mi?","KokoTank",MessageBoxButtons.YesNo)!=DialogResult.Yes||busy)return;
             // Cookies are deleted from the current browser profile before Logout disposes the
             // browser.
             try{player?.CoreWebView2?.CookieManager.DeleteAllCookies();Logout();status.Text="Çerezler silindi. Tekrar giriş yapabilirsin.";}

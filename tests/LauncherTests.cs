@@ -132,6 +132,13 @@ namespace GarbeZa.Tests
                 window.SignIn("ayse", "tank123");
                 var view = window.Field<WebView2>("player");
                 var signIns = LauncherWindow.Count(LauncherWindow.StubLog("signin"), "signed in ayse");
+                // A recovery that starts while the question is open keeps the Yes from renewing again.
+                window.Click("Yenile");
+                window.SetField("busy", true);
+                window.Answer(DialogResult.Yes);
+                Assert.Same(view, window.Field<WebView2>("player"));
+                Assert.True(window.Field<Panel>("top").Enabled);
+                window.SetField("busy", false);
                 window.Click("Yenile");
                 window.Answer(DialogResult.Yes);
                 LauncherWindow.WaitUntil(() => window.Field<WebView2>("player") != view && !window.Field<bool>("busy"));
@@ -191,6 +198,11 @@ namespace GarbeZa.Tests
                 Assert.Null(window.Field<byte[]>("refreshSecret"));
                 window.SignIn("ayse", "tank123");
                 var cookies = window.Read(() => window.Field<WebView2>("player").CoreWebView2.CookieManager);
+                window.Click("Önbelleği yenile");
+                window.SetField("busy", true);
+                window.Answer(DialogResult.Yes);
+                Assert.True(window.Field<Panel>("game").Visible);
+                window.SetField("busy", false);
                 window.Click("Önbelleği yenile");
                 window.Answer(DialogResult.Yes);
                 LauncherWindow.WaitUntil(() => window.Field<Panel>("login").Visible);
