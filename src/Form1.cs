@@ -279,11 +279,11 @@ namespace GarbeZa
                 // Existing cookies are wiped before the session cookie is added, so no stale login
                 // from the persistent profile is reused.
                 core.CookieManager.DeleteAllCookies();
-                var cookie=core.CookieManager.CreateCookie(session.CookieName,session.SupportSessionCookie,new Uri(session.Origin).Host,"/");
+                var cookie=core.CookieManager.CreateCookie(session.CookieName,session.SessionCookie,new Uri(session.Origin).Host,"/");
                 cookie.IsSecure=true;cookie.IsHttpOnly=true;
                 core.CookieManager.AddOrUpdateCookie(cookie);
                 // Once the cookie is in the browser, the session object drops its copy.
-                session.SupportSessionCookie=null;
+                session.SessionCookie=null;
                 // The injected script scales the fixed 1000×600 game-shell to the window and
                 // centres it. For example, at 1120×672 with zoom 0.15, fit is min(1.12, 1.12) ×
                 // 1.15 = 1.288, and the shell moves by (1120 − 1288)/2 = −84 px horizontally.

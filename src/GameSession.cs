@@ -19,7 +19,7 @@ namespace GarbeZa
     {
         internal string User;
         internal string Nickname;
-        internal string SupportSessionCookie;
+        internal string SessionCookie;
         internal string Origin;
         internal string CookieName;
 
@@ -75,7 +75,7 @@ namespace GarbeZa
                     var cookie = handler.CookieContainer.GetCookies(target)[session.CookieName];
                     if (cookie == null || string.IsNullOrEmpty(cookie.Value))
                         throw new InvalidOperationException("Oyun oturumu kurulamadı. Tekrar giriş yap.");
-                    session.SupportSessionCookie = cookie.Value;
+                    session.SessionCookie = cookie.Value;
                     return session;
                 }
             }

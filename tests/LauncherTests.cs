@@ -26,11 +26,11 @@ namespace GarbeZa.Tests
             Assert.Equal("AyseTopcu", session.Nickname);
             Assert.Equal("https://dorverix.com", session.Origin);
             Assert.Equal("PHPSESSID", session.CookieName);
-            Assert.NotEmpty(session.SupportSessionCookie);
+            Assert.NotEmpty(session.SessionCookie);
             session = await GameSession.Login("mehmet", "koko456", "https://s2.dorverix.com/launcher-login.php");
             Assert.Equal("https://s2.dorverix.com", session.Origin);
             Assert.Equal("DORVERIX_S2", session.CookieName);
-            Assert.NotEmpty(session.SupportSessionCookie);
+            Assert.NotEmpty(session.SessionCookie);
         }
 
         [Fact]
