@@ -77,7 +77,7 @@ namespace GarbeZa
             FormClosing+=(s,e)=>{if(busy){e.Cancel=true;return;}player?.Dispose();discord?.Dispose();};
             // Discord is connected only after the window is first shown. Any failure leaves
             // discord null, which makes SetPresence do nothing.
-            Shown+=async (s,e)=>{InitDiscord();};
+            Shown+=(s,e)=>{InitDiscord();};
         }
 
         Label LabelAt(Control parent,string text,int x,int y,int width,int height,float size,Color color,bool bold=false)
@@ -215,7 +215,7 @@ namespace GarbeZa
                 var creation=CoreWebView2Environment.CreateAsync(null,Path.Combine(Program.GetInstanceDataPath(),"Html5"));
                 // WhenAny is compared by reference against creation. If the 20-second delay wins,
                 // startup is abandoned with a user-facing message.
-                if(await System.Threading.Tasks.Task.WhenAny(creation,System.Threading.Tasks.Task.Delay(20000))!=(System.Threading.Tasks.Task)creation)throw new InvalidOperationException("Oyun altyapısı başlatılamadı. Fırlatıcıyı kapatıp yeniden dene.");
+                if(await System.Threading.Tasks.Task.WhenAny(creation,System.Threading.Tasks.Task.Delay(20000))!=creation)throw new InvalidOperationException("Oyun altyapısı başlatılamadı. Fırlatıcıyı kapatıp yeniden dene.");
                 var environment=await creation;
                 if(!IsCurrentView(view,generation))return;
                 var browserExited=new System.Threading.Tasks.TaskCompletionSource<bool>();
@@ -228,7 +228,7 @@ namespace GarbeZa
                 // swallowed so that disposal of the view still completes.
                 view.Disposed+=(sender,e)=>{try{environment.BrowserProcessExited-=browserExitHandler;}catch(InvalidOperationException){}};
                 var initialize=view.EnsureCoreWebView2Async(environment);
-                if(await System.Threading.Tasks.Task.WhenAny(initialize,System.Threading.Tasks.Task.Delay(20000))!=(System.Threading.Tasks.Task)initialize)throw new InvalidOperationException("Oyun penceresi başlatılamadı. Fırlatıcıyı kapatıp yeniden dene.");
+                if(await System.Threading.Tasks.Task.WhenAny(initialize,System.Threading.Tasks.Task.Delay(20000))!=initialize)throw new InvalidOperationException("Oyun penceresi başlatılamadı. Fırlatıcıyı kapatıp yeniden dene.");
                 await initialize;
                 if(!IsCurrentView(view,generation))return;
                 var core=view.CoreWebView2;
